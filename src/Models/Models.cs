@@ -298,6 +298,9 @@ public class LauncherSettings
     [JsonPropertyName("widescreen_experimental")]
     public bool WidescreenExperimental { get; set; } = false;
 
+    [JsonPropertyName("controller")]
+    public ControllerConfig Controller { get; set; } = new();
+
     public static readonly (int W, int H, string Label)[] Resolutions =
     [
         (  800,  600, "800 x 600"),
@@ -315,4 +318,93 @@ public class LauncherSettings
         ( 1920, 1080, "1920 x 1080 (Full HD)"),
         ( 2560, 1440, "2560 x 1440 (QHD)"),
     ];
+}
+
+/// <summary>
+/// manifest.json on the patch server. Launcher is null when the manifest carries no launcher
+/// entry.
+/// </summary>
+public class PatchManifest
+{
+    [JsonPropertyName("files")]
+    public List<PatchFileEntry> Files { get; set; } = new();
+
+    [JsonPropertyName("launcher")]
+    public LauncherUpdate? Launcher { get; set; }
+}
+
+/// <summary>
+/// One game file. Path is relative to the game folder and, without a Url, also the download path.
+/// Mode is "chunked", "delta" or anything else for a full download.
+/// </summary>
+public class PatchFileEntry
+{
+    [JsonPropertyName("path")]
+    public string Path { get; set; } = "";
+
+    [JsonPropertyName("hash")]
+    public string Hash { get; set; } = "";
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+
+    [JsonPropertyName("mode")]
+    public string? Mode { get; set; }
+
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("chunks_url")]
+    public string? ChunksUrl { get; set; }
+
+    [JsonPropertyName("old_hash")]
+    public string? OldHash { get; set; }
+
+    [JsonPropertyName("delta_url")]
+    public string? DeltaUrl { get; set; }
+
+    [JsonPropertyName("delta_size")]
+    public long DeltaSize { get; set; }
+
+    [JsonPropertyName("deltas")]
+    public List<DeltaEntry>? Deltas { get; set; }
+}
+
+/// <summary>
+/// An xdelta3 patch from the file whose hash is OldHash to the entry's current version.
+/// </summary>
+public class DeltaEntry
+{
+    [JsonPropertyName("old_hash")]
+    public string? OldHash { get; set; }
+
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("size")]
+    public long Size { get; set; }
+}
+
+/// <summary>
+/// The chunks_url document of a chunked entry: the SHA-256 of each ChunkSize slice, in order.
+/// </summary>
+public class ChunkManifest
+{
+    [JsonPropertyName("chunk_size")]
+    public int ChunkSize { get; set; }
+
+    [JsonPropertyName("chunks")]
+    public List<string> Chunks { get; set; } = new();
+
+    [JsonPropertyName("total_size")]
+    public long TotalSize { get; set; }
+}
+
+public class LauncherUpdate
+{
+    [JsonPropertyName("hash")]
+    public string Hash { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
 }
