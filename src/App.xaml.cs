@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FreeJackLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
