@@ -104,6 +104,27 @@ public class PatcherServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Chunked_TrimsAFileWhoseChunksAllMatch_ButWhichHasMoreOfThem()
+    {
+        WriteLocal("Data/short.bin", "AAAABBBBCCCC");
+        _server.PutJson("Data/short.bin.chunks.json", new
+        {
+            chunk_size = 4,
+            chunks = new[] { Sha(Encoding.UTF8.GetBytes("AAAA")), Sha(Encoding.UTF8.GetBytes("BBBB")) },
+            total_size = 8,
+        });
+        var (patcher, manifest) = await FetchAsync(new
+        {
+            path = "Data/short.bin", hash = Sha(Encoding.UTF8.GetBytes("AAAABBBB")), size = 8,
+            mode = "chunked", chunks_url = "Data/short.bin.chunks.json",
+        });
+        using var _ = patcher;
+
+        await patcher.DownloadFilesAsync(await patcher.GetOutdatedFilesAsync(manifest));
+        Assert.Equal("AAAABBBB", File.ReadAllText(Local("Data/short.bin")));
+    }
+
+    [Fact]
     public async Task Delta_IsAppliedWithXdelta3()
     {
         var oldData = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 400).Select(i => $"line {i}\n")));

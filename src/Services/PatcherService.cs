@@ -451,7 +451,7 @@ public class PatcherService : IDisposable
                     changedChunks.Add(i);
             }
 
-            if (changedChunks.Count == 0) return; // all chunks match
+            if (changedChunks.Count == 0 && localHashes.Count <= numChunks) return; // all chunks match, nothing to trim
 
             progress?.Report(new PatchProgress(current, total,
                 $"{entry.Path}: {changedChunks.Count}/{numChunks} chunks to update",
