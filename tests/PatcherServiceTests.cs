@@ -77,28 +77,37 @@ public class PatcherServiceTests : IDisposable
         Assert.Single(await patcher.GetOutdatedFilesAsync(manifest));
     }
 
-    [Fact]
-    public async Task Chunked_RewritesOnlyTheChangedChunk_AndTrimsTheFile()
+    /// <summary>
+    /// Serves Data/name as 4-byte chunks, patches a local file that holds local, and returns what
+    /// the file holds then.
+    /// </summary>
+    private async Task<string> PatchChunkedAsync(string name, string local, string[] chunks)
     {
-        WriteLocal("Data/big.bin", "AAAAXXXXCCCCDDDD");
-        string[] chunks = ["AAAA", "BBBB", "CCCC"];
+        var content = Encoding.UTF8.GetBytes(string.Concat(chunks));
+        WriteLocal($"Data/{name}", local);
         for (var i = 0; i < chunks.Length; i++)
-            _server.Put($"chunks/Data_big.bin/{i}", Encoding.UTF8.GetBytes(chunks[i]));
-        _server.PutJson("Data/big.bin.chunks.json", new
+            _server.Put($"chunks/Data_{name}/{i}", Encoding.UTF8.GetBytes(chunks[i]));
+        _server.PutJson($"Data/{name}.chunks.json", new
         {
             chunk_size = 4,
             chunks = chunks.Select(c => Sha(Encoding.UTF8.GetBytes(c))),
-            total_size = 12,
+            total_size = content.Length,
         });
         var (patcher, manifest) = await FetchAsync(new
         {
-            path = "Data/big.bin", hash = Sha(Encoding.UTF8.GetBytes("AAAABBBBCCCC")), size = 12,
-            mode = "chunked", url = "Data/big.bin",
+            path = $"Data/{name}", hash = Sha(content), size = content.Length,
+            mode = "chunked", chunks_url = $"Data/{name}.chunks.json",
         });
         using var _ = patcher;
 
         await patcher.DownloadFilesAsync(await patcher.GetOutdatedFilesAsync(manifest));
-        Assert.Equal("AAAABBBBCCCC", File.ReadAllText(Local("Data/big.bin")));
+        return File.ReadAllText(Local($"Data/{name}"));
+    }
+
+    [Fact]
+    public async Task Chunked_RewritesOnlyTheChangedChunk_AndTrimsTheFile()
+    {
+        Assert.Equal("AAAABBBBCCCC", await PatchChunkedAsync("big.bin", "AAAAXXXXCCCCDDDD", ["AAAA", "BBBB", "CCCC"]));
         Assert.Single(_server.Requests, r => r.Contains("chunks/"));
         Assert.Contains("patch/chunks/Data_big.bin/1", _server.Requests);
     }
@@ -106,22 +115,8 @@ public class PatcherServiceTests : IDisposable
     [Fact]
     public async Task Chunked_TrimsAFileWhoseChunksAllMatch_ButWhichHasMoreOfThem()
     {
-        WriteLocal("Data/short.bin", "AAAABBBBCCCC");
-        _server.PutJson("Data/short.bin.chunks.json", new
-        {
-            chunk_size = 4,
-            chunks = new[] { Sha(Encoding.UTF8.GetBytes("AAAA")), Sha(Encoding.UTF8.GetBytes("BBBB")) },
-            total_size = 8,
-        });
-        var (patcher, manifest) = await FetchAsync(new
-        {
-            path = "Data/short.bin", hash = Sha(Encoding.UTF8.GetBytes("AAAABBBB")), size = 8,
-            mode = "chunked", chunks_url = "Data/short.bin.chunks.json",
-        });
-        using var _ = patcher;
-
-        await patcher.DownloadFilesAsync(await patcher.GetOutdatedFilesAsync(manifest));
-        Assert.Equal("AAAABBBB", File.ReadAllText(Local("Data/short.bin")));
+        Assert.Equal("AAAABBBB", await PatchChunkedAsync("short.bin", "AAAABBBBCCCC", ["AAAA", "BBBB"]));
+        Assert.DoesNotContain(_server.Requests, r => r.Contains("chunks/"));
     }
 
     [Fact]
