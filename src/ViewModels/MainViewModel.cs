@@ -81,9 +81,11 @@ namespace FreeJackLauncher.ViewModels
             }
             finally
             {
-                // Every boot: a patch may have replaced ServerConfig.xml.
+                // Every boot: a patch may have replaced ServerConfig.xml. Each file is written only
+                // where the game has it: a missing ServerConfig.xml or Bin folder is left alone.
                 ServerConfigWriter.Write(_gameRoot, Settings.ServerIp, Settings.ServerPort);
-                ProxySettingsWriter.Write(_gameRoot, Settings);
+                if (Directory.Exists(Path.Combine(_gameRoot, "Bin")))
+                    ProxySettingsWriter.Write(_gameRoot, Settings);
             }
         }
 
