@@ -108,7 +108,7 @@ public static class ProxySettingsWriter
 
         // The whole file is replaced. Managed sections come first, then the preserved sections in
         // their original order, then any missing defaults.
-        File.WriteAllText(path, sb.ToString(), System.Text.Encoding.ASCII);
+        File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(false));
     }
 
     /// <summary>
