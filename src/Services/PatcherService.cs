@@ -291,7 +291,7 @@ public class PatcherService : IDisposable
             RedirectStandardError = true,
         };
 
-        var proc = System.Diagnostics.Process.Start(startInfo);
+        using var proc = System.Diagnostics.Process.Start(startInfo);
         if (proc != null)
         {
             await proc.WaitForExitAsync(ct);
