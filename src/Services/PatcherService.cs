@@ -50,7 +50,7 @@ public class PatcherService : IDisposable
                     var innerStr = inner != null ? $"  inner: {inner.GetType().Name}: {inner.Message}" : "  (no inner)";
                     File.AppendAllText(
                         Path.Combine(_gameRoot, "patcher_debug.log"),
-                        $"{DateTime.Now:O} FetchManifestAsync attempt 1 FAILED in {(DateTime.Now - t0).TotalSeconds:F1}s: {ex.GetType().Name}: {ex.Message}\n{innerStr}\n");
+                        $"{DateTime.Now:O} FetchManifestAsync attempt {attempt} FAILED in {(DateTime.Now - t0).TotalSeconds:F1}s: {ex.GetType().Name}: {ex.Message}\n{innerStr}\n");
                 }
                 catch { }
             }
@@ -262,11 +262,10 @@ public class PatcherService : IDisposable
         progress?.Report(new PatchProgress(current, total, $"{entry.Path} (downloading patch)", 0, match.size));
         var deltaUrl = match.url;
         var deltaPath = localPath + ".xdelta";
-        var tmpPath = deltaPath;
 
         // Download delta file
         var deltaData = await _http.GetByteArrayAsync(deltaUrl, ct);
-        await File.WriteAllBytesAsync(tmpPath, deltaData, ct);
+        await File.WriteAllBytesAsync(deltaPath, deltaData, ct);
 
         progress?.Report(new PatchProgress(current, total, $"{entry.Path} (applying patch)", match.size, match.size));
 
