@@ -82,7 +82,7 @@ public static class XInputProbe
         // This is a worked example of the threshold. A deadzone of 25 gives 32767*25/100 = 8191. A
         // deadzone of 5 is clamped to 10, giving 3276. Even the largest product, 32767*95, fits in
         // an int.
-        int dz2 = 0x7FFF * System.Math.Clamp(deadzonePercent, 10, 95) / 100;
+        int stickThreshold = 0x7FFF * System.Math.Clamp(deadzonePercent, 10, 95) / 100;
         // Names are matched case-sensitively, and anything unrecognised returns false. A positive
         // LY or RY means the stick is pushed up.
         return button switch
@@ -103,14 +103,14 @@ public static class XInputProbe
             "Back" => (r.Buttons & 0x0020) != 0,
             "LStickPress" => (r.Buttons & 0x0040) != 0,
             "RStickPress" => (r.Buttons & 0x0080) != 0,
-            "LStickUp" => r.LY > dz2,
-            "LStickDown" => r.LY < -dz2,
-            "LStickLeft" => r.LX < -dz2,
-            "LStickRight" => r.LX > dz2,
-            "RStickUp" => r.RY > dz2,
-            "RStickDown" => r.RY < -dz2,
-            "RStickLeft" => r.RX < -dz2,
-            "RStickRight" => r.RX > dz2,
+            "LStickUp" => r.LY > stickThreshold,
+            "LStickDown" => r.LY < -stickThreshold,
+            "LStickLeft" => r.LX < -stickThreshold,
+            "LStickRight" => r.LX > stickThreshold,
+            "RStickUp" => r.RY > stickThreshold,
+            "RStickDown" => r.RY < -stickThreshold,
+            "RStickLeft" => r.RX < -stickThreshold,
+            "RStickRight" => r.RX > stickThreshold,
             _ => false,
         };
     }
