@@ -11,7 +11,7 @@ namespace FreeJackLauncher.Services;
 /// Coordinate spaces:
 ///   - LauncherSettings.DisplayMode: 0/1/2 (matching ddraw's borderless flag)
 ///   - proxy_settings.ini [display].borderless: 0/1/2 — same thing
-///   - LauncherSettings.ResolutionIndex: 0..4 (LauncherSettings.Resolutions)
+///   - LauncherSettings.ResolutionIndex: 0..13 (LauncherSettings.Resolutions)
 ///   - proxy_settings.ini [display].width/height: actual px
 ///   - proxy_settings.ini [display].upscale: 1 if user picked non-native
 ///
@@ -48,8 +48,8 @@ public static class ProxySettingsWriter
     public static void Write(string gameRoot, LauncherSettings settings)
     {
         string path = Path.Combine(gameRoot, "Bin", "proxy_settings.ini");
-        // An out-of-range saved index is clamped rather than allowed to throw. With five entries,
-        // an index of 9 uses entry 4 and -1 uses entry 0.
+        // An out-of-range saved index is clamped rather than allowed to throw. With 14 entries,
+        // an index of 20 uses entry 13 and -1 uses entry 0.
         var (w, h, _) = LauncherSettings.Resolutions[Math.Clamp(
             settings.ResolutionIndex, 0, LauncherSettings.Resolutions.Length - 1)];
         // Only 1024x768 counts as native, so it writes upscale=0. Any other size, such as

@@ -186,8 +186,8 @@ namespace FreeJackLauncher.ViewModels
             }
             var binding = _listeningEntry;
             // Saved before overwriting, because a clashing primary key is handed this old key. For
-            // example, with Jump on Space and Crouch on C, binding Crouch's primary to Space
-            // leaves Jump on C.
+            // example, with Jump on Space and Drift on Shift, binding Drift's primary to Space
+            // leaves Jump on Shift.
             int previous = _listeningAlt ? binding.VKey2 : binding.VKey;
             SetKey(binding, _listeningAlt, vk);
             // two actions on one key are ambiguous, so the key simply moves
